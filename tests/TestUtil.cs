@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 
 namespace PelleVik.PlagiatSearch.Tests
 {
@@ -30,9 +32,22 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		/// <summary>
-		/// Runs a program of bin/ under Mono (or directly on Windows) and waits for it to end.
+		/// Runs a program of bin/ under Mono (or directly on Windows); RunExe waits for it to end.
 		/// </summary>
 		public static int RunExe(string exeName, string arguments, string workDir)
+		{
+			using (Process process = StartExe(exeName, arguments, workDir, false))
+			{
+				if (!process.WaitForExit(60000))
+				{
+					process.Kill();
+				}
+
+				return process.ExitCode;
+			}
+		}
+
+		public static Process StartExe(string exeName, string arguments, string workDir, bool readOutput)
 		{
 			string exe = Path.Combine(BinDir, exeName);
 			bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
@@ -42,15 +57,17 @@ namespace PelleVik.PlagiatSearch.Tests
 			ProcessStartInfo psi = new ProcessStartInfo(windows ? exe : "mono", windows ? arguments : "\"" + exe + "\" " + arguments);
 			psi.WorkingDirectory = workDir;
 			psi.UseShellExecute = false;
-			using (Process process = Process.Start(psi))
-			{
-				if (!process.WaitForExit(60000))
-				{
-					process.Kill();
-				}
+			psi.RedirectStandardOutput = readOutput;
+			return Process.Start(psi);
+		}
 
-				return process.ExitCode;
-			}
+		public static int FreePort()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
 		}
 	}
 }

@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace PelleVik.PlagiatSearch.Core
@@ -69,6 +70,49 @@ namespace PelleVik.PlagiatSearch.Core
 			text = WebUtility.HtmlDecode(Regex.Replace(text, @"<[^>]*>", " "));
 			text = Regex.Replace(text, @"[ \t\r\f\u00A0]+", " ");
 			return Regex.Replace(text, @" ?\n[ \n]*", "\n").Trim();
+		}
+
+		/// <summary>
+		/// Escapes the characters that HTML reserves and leaves the rest as it is (Mono's encoder
+		/// would turn every Cyrillic letter into an entity).
+		/// </summary>
+		public static string HtmlEncode(string text)
+		{
+			return text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
+		}
+
+		/// <summary>
+		/// Downloads a page or a file (http, https or file URL) within the timeout.
+		/// </summary>
+		public static byte[] DownloadData(string url, int timeout)
+		{
+			string charset;
+			return _Download(url, timeout, out charset);
+		}
+
+		/// <summary>
+		/// Downloads a page as text, in the charset that the server names, else in UTF-8.
+		/// </summary>
+		public static string DownloadString(string url, int timeout)
+		{
+			string charset;
+			byte[] data = _Download(url, timeout, out charset);
+			return (charset == null ? Encoding.UTF8 : Encoding.GetEncoding(charset)).GetString(data);
+		}
+
+		private static byte[] _Download(string url, int timeout, out string charset)
+		{
+			WebRequest request = WebRequest.Create(url);
+			request.Timeout = timeout;
+			using (WebResponse response = request.GetResponse())
+			using (Stream stream = response.GetResponseStream())
+			using (MemoryStream ms = new MemoryStream())
+			{
+				Match m = Regex.Match(response.ContentType ?? "", @"charset=([\w-]+)", RegexOptions.IgnoreCase);
+				charset = m.Success ? m.Groups[1].Value : null;
+				stream.CopyTo(ms);
+				return ms.ToArray();
+			}
 		}
 
 		public static ImageFinderFormat ImageFormatToImageFinderFormat(ImageFormat format, out string ext)
