@@ -89,7 +89,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		[Fact]
 		public void W22_SynonymsInAnyCaseFromShippedAndInstalledDictionary()
 		{
-			Synonyms.Load(Path.Combine(TestUtil.BinDir, "..", "001_PelleVikPlagiatSearch", Synonyms.DefaultFileName));
+			Synonyms.Load(Path.Combine(TestUtil.BinDir, Synonyms.DefaultFileName));
 			Assert.Contains("крупный", Synonyms.Find("БОЛЬШОЙ"));
 			Assert.Empty(Synonyms.Find("абракадабра"));
 
