@@ -599,13 +599,7 @@ namespace PelleVik.PlagiatSearch {
 
 		private void PlagiatSearchForm_FormClosing(object sender, CancelEventArgs e)
 		{
-			_StopRequested = true;
-			TextChecker checker = _Checker;
-			if (checker != null)
-			{
-				checker.Stop();
-			}
-
+			stopToolStripMenuItem_Click(stopToolStripMenuItem, null);
 			RemoteExtProc.Stop(0);
 			if (autosaveToolStripMenuItem.IsChecked)
 			{

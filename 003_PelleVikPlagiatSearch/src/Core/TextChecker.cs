@@ -308,14 +308,17 @@ namespace PelleVik.PlagiatSearch.Core
             return shingles;
         }
 
-        private static int _MarkShared(List<string> shingles, HashSet<string> other, bool[] marked, int length)
+        /// <summary>
+        /// Marks the words of the shingles that the other text holds too, and gives their indexes.
+        /// </summary>
+        private static List<int> _MarkShared(List<string> shingles, HashSet<string> other, bool[] marked, int length)
         {
-            int count = 0;
+            List<int> shared = new List<int>();
             for (int i = 0; i < shingles.Count; i++)
             {
                 if (other.Contains(shingles[i]))
                 {
-                    count++;
+                    shared.Add(i);
                     for (int k = i; k < i + length; k++)
                     {
                         marked[k] = true;
@@ -323,7 +326,7 @@ namespace PelleVik.PlagiatSearch.Core
                 }
             }
 
-            return count;
+            return shared;
         }
 
         /// <summary>
@@ -343,20 +346,12 @@ namespace PelleVik.PlagiatSearch.Core
             {
                 CheckSource source = new CheckSource { Name = item.Key, Highlight = new TextHighlightInfo(item.Value) };
                 List<string> sourceShingles = _Shingles(source.Highlight.Words, length, anyOrder);
-                HashSet<string> sourceSet = new HashSet<string>(sourceShingles);
-                int shared = _MarkShared(shingles, sourceSet, result.Text.Marked, length);
+                List<int> shared = _MarkShared(shingles, new HashSet<string>(sourceShingles), result.Text.Marked, length);
                 _MarkShared(sourceShingles, textSet, source.Highlight.Marked, length);
-                for (int i = 0; i < shingles.Count; i++)
+                found.UnionWith(shared);
+                if (shared.Count > 0)
                 {
-                    if (sourceSet.Contains(shingles[i]))
-                    {
-                        found.Add(i);
-                    }
-                }
-
-                if (shared > 0)
-                {
-                    source.Percent = 100.0 * shared / shingles.Count;
+                    source.Percent = 100.0 * shared.Count / shingles.Count;
                     result.Sources.Add(source);
                 }
             }
