@@ -67,15 +67,8 @@ namespace PelleVik.PlagiatSearch.Core
                 }
             }
 
-            return grey;
-        }
-
-        /// <summary>
-        /// The cell's pixels plus one pixel around it, as deviations from the whole picture's mean
-        /// over its spread, so that brightness and contrast changes do not matter.
-        /// </summary>
-        private static double[] _Feature(double[,] grey, int cx, int cy)
-        {
+            // Deviations from the picture's mean over its spread, so that brightness and contrast
+            // changes do not matter.
             double mean = 0, spread = 0;
             foreach (double v in grey)
             {
@@ -89,6 +82,22 @@ namespace PelleVik.PlagiatSearch.Core
             }
 
             spread = Math.Sqrt(spread / grey.Length) + 0.01;
+            for (int y = 0; y < GridSize; y++)
+            {
+                for (int x = 0; x < GridSize; x++)
+                {
+                    grey[x, y] = (grey[x, y] - mean) / spread;
+                }
+            }
+
+            return grey;
+        }
+
+        /// <summary>
+        /// The cell's normalised pixels plus one pixel around it.
+        /// </summary>
+        private static double[] _Feature(double[,] grey, int cx, int cy)
+        {
             int size = CellSize + 2;
             double[] feature = new double[size * size];
             for (int y = 0; y < size; y++)
@@ -97,7 +106,7 @@ namespace PelleVik.PlagiatSearch.Core
                 {
                     int gx = Math.Min(GridSize - 1, Math.Max(0, cx * CellSize + x - 1));
                     int gy = Math.Min(GridSize - 1, Math.Max(0, cy * CellSize + y - 1));
-                    feature[y * size + x] = (grey[gx, gy] - mean) / spread;
+                    feature[y * size + x] = grey[gx, gy];
                 }
             }
 
