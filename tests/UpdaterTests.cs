@@ -38,6 +38,11 @@ namespace PelleVik.PlagiatSearch.Tests
 				Assert.Contains(Path.Combine(temp, "a.tmp"), log);
 				Assert.Contains(Resource("StrFileWasUpdated"), log);
 				Assert.False(File.Exists(Path.Combine(work, "log_error.txt")));
+
+				// A caller that has already exited still gets its update.
+				File.WriteAllText(Path.Combine(temp, "c.tmp"), "после");
+				TestUtil.RunExe(Updater, "\\id " + caller.Id + " \\t \"" + temp + "\" \\a \"c.tmp|" + rel + "/b.txt\"", work);
+				Assert.Equal("после", File.ReadAllText(Path.Combine(target, "b.txt")));
 			}
 			finally
 			{

@@ -89,8 +89,14 @@ namespace PelleVik.PlagiatSearchUpdater
 			// applied.
 			if (process_id != -1)
 			{
-				Process process = Process.GetProcessById(process_id);
-				process.Kill();
+				// A caller that has already exited needs no stopping.
+				try
+				{
+					Process process = Process.GetProcessById(process_id);
+					process.Kill();
+				}
+				catch (ArgumentException) { }
+				catch (InvalidOperationException) { }
 			}
 			if (error_string == "")
 				using (StreamWriter sw = File.CreateText("log_update.txt"))
