@@ -21,7 +21,7 @@ namespace PlagiatSearchExtProc
         /// Used only when UseStandalone is true. It is sent as the first request, in place of
         /// polling the server.
         /// </summary>
-        static ExtProcRequestState TestExtProcRequestState = new ExtProcRequestState((Bitmap)null, (Bitmap)null, "", DateTime.Now);
+        static ExtProcRequestState TestExtProcRequestState = new ExtProcRequestState(null, null, "", DateTime.Now);
 
         static string _CurChannelName = "";
         static int _ProcessIndex = 0;
@@ -396,7 +396,7 @@ namespace PlagiatSearchExtProc
                 // Reference comparison, not Id. A response counts only if this exact request
                 // object is still the slot's current request. A request replaced by a newer one
                 // for the same TabNum has its result silently dropped.
-                if ((object)reqCur == (object)req)
+                if (reqCur == req)
                 {
                     isAborted = false;
                 }
