@@ -166,6 +166,9 @@ namespace PelleVik.PlagiatSearch {
 			prisariaLinkLabel.Click += prisariaLinkLabel_Click;
 			prisariaLinkLabelText = new TextBlock(prisariaLinkLabel);
 
+			// Top-level menus are built last, after their child items, because CreateMenu only
+			// takes existing items.
+
 			// Меню "Файл"
 			openFileToolStripMenuItem = new MenuItem();
 			openFileToolStripMenuItem.Click += openFileToolStripMenuItem_Click;
@@ -677,8 +680,6 @@ namespace PelleVik.PlagiatSearch {
 					return;
 				}
 
-				// Top-level menus are built last, after their child items, because CreateMenu only
-				// takes existing items.
 				foreach (System.Windows.Forms.HtmlElement element in _WebBrowser.Document.GetElementsByTagName("span"))
 				{
 					// GetElementsByTagName can still yield elements whose TagName differs in case.
