@@ -340,9 +340,8 @@ namespace PelleVik.PlagiatSearch.Core
             get
             {
                 // Timeouts are excluded here and counted separately by TotalTimeoutExceedPages.
-                int errorred = _NumDownloadedPages[PageDownloadError.ExpectedError] + _NumDownloadedPages[PageDownloadError.UnexpectedError]
+                return _NumDownloadedPages[PageDownloadError.ExpectedError] + _NumDownloadedPages[PageDownloadError.UnexpectedError]
                     + NumDownloadedSearchSystemPages[PageDownloadError.ExpectedError] + NumDownloadedSearchSystemPages[PageDownloadError.UnexpectedError];
-                return errorred;
             }
         }
 
