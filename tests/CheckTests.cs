@@ -56,7 +56,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void W8_CopiedPassageFindsItsSourceAndMarksIt()
+		public void CopiedPassageFindsItsSourceAndMarksIt()
 		{
 			CheckResult result = _Stub.Checker(_Log).Check(Copied, CheckMode.Standard);
 
@@ -72,7 +72,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void W8_TextFoundNowhereIsUnique()
+		public void TextFoundNowhereIsUnique()
 		{
 			CheckResult result = _Stub.Checker(_Log).Check(Original, CheckMode.Express);
 
@@ -81,7 +81,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void W8_RewriteFindsReorderedWordsWhereStandardDoesNot()
+		public void RewriteFindsReorderedWordsWhereStandardDoesNot()
 		{
 			string reordered = "Купцы страны со всех концов везли мед сюда, пушнину и воск, и вокруг скоро стен торговый вырос шумный посад.";
 
@@ -90,7 +90,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void W8_IgnoredDomainIsNoSource()
+		public void IgnoredDomainIsNoSource()
 		{
 			TextChecker checker = _Stub.Checker(_Log);
 			checker.IgnoredDomains.Add("0.0.1");
@@ -99,7 +99,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void W8_FailingDownloadIsLoggedAndCheckEnds()
+		public void FailingDownloadIsLoggedAndCheckEnds()
 		{
 			TextChecker checker = _Stub.Checker(_Log);
 			checker.SearchUrl = "http://127.0.0.1:" + TestUtil.FreePort() + "/search?text={0}";
@@ -111,7 +111,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void W9_StoppedCheckEndsEarly()
+		public void StoppedCheckEndsEarly()
 		{
 			TextChecker checker = _Stub.Checker(_Log);
 			checker.Log = (node, type) =>
@@ -127,7 +127,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void W12_CompareMarksSharedWordsOfGivenTexts()
+		public void CompareMarksSharedWordsOfGivenTexts()
 		{
 			Dictionary<string, string> texts = new Dictionary<string, string> { { "a.txt", Original }, { "b.txt", "Чужой текст: гуляли по набережной, смотрели на корабли." } };
 
@@ -139,7 +139,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void W11_SiteCheckIgnoresOwnDomain()
+		public void SiteCheckIgnoresOwnDomain()
 		{
 			TextChecker checker = _Stub.Checker(_Log);
 

@@ -33,7 +33,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		[InlineData("sample.pdf", FileType.Pdf)]
 		[InlineData("sample.odt", FileType.Odt)]
 		[InlineData("sample.rtf", FileType.Rtf)]
-		public void E1_ParsesDocumentToPlainText(string file, FileType type)
+		public void ParsesDocumentToPlainText(string file, FileType type)
 		{
 			byte[] data = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", file));
 			ExtProcResponseState resp = Ask(new ExtProcRequestState(type, data, DateTime.Now));
@@ -45,7 +45,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void E1_UnsupportedTypeAnswersError()
+		public void UnsupportedTypeAnswersError()
 		{
 			ExtProcResponseState resp = Ask(new ExtProcRequestState((FileType)99, new byte[1], DateTime.Now));
 
@@ -77,7 +77,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void E2_ComparesPictures()
+		public void ComparesPictures()
 		{
 			using (Bitmap img = Picture(200, 160, false))
 			using (Bitmap resized = Picture(90, 72, false))
@@ -93,7 +93,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void E3_DescribesImageFiles()
+		public void DescribesImageFiles()
 		{
 			string dir = TestUtil.NewTempDir();
 			using (Bitmap png = Picture(40, 30, false))
@@ -111,7 +111,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void E4_ExitEndsWorker()
+		public void ExitEndsWorker()
 		{
 			// A missing picture answers an error, and the worker goes on until Exit.
 			Assert.NotNull(RemoteExtProc.DoRequest(1, new ExtProcRequestState(Path.Combine(TestUtil.BinDir, "none.png"), DateTime.Now), 60000).Error);

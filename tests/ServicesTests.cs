@@ -16,7 +16,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		private const string MySqlConnection = "Server=localhost;Database=plagiat_test;User ID=plagiat;Password=plagiat";
 
 		[Fact]
-		public void W13_RowSharingPassageIsMarked()
+		public void RowSharingPassageIsMarked()
 		{
 			string table = "texts_" + Guid.NewGuid().ToString("N");
 			using (MySqlConnection connection = new MySqlConnection(MySqlConnection))
@@ -42,7 +42,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void W15_SeoCountsWordsCharactersAndFrequentWords()
+		public void SeoCountsWordsCharactersAndFrequentWords()
 		{
 			string html = SeoAnalyzer.Analyze("Кот и кот. Пес!");
 
@@ -54,7 +54,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void W20_NewerManifestDownloadsFilesForTheUpdater()
+		public void NewerManifestDownloadsFilesForTheUpdater()
 		{
 			string site = TestUtil.NewTempDir();
 			string rel = Path.GetFileName(TestUtil.NewTempDir());
@@ -87,7 +87,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void W22_SynonymsInAnyCaseFromShippedAndInstalledDictionary()
+		public void SynonymsInAnyCaseFromShippedAndInstalledDictionary()
 		{
 			Synonyms.Load(Path.Combine(TestUtil.BinDir, Synonyms.DefaultFileName));
 			Assert.Contains("крупный", Synonyms.Find("БОЛЬШОЙ"));
@@ -101,7 +101,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void W17_SettingsSavedAndLoaded()
+		public void SettingsSavedAndLoaded()
 		{
 			string path = Path.Combine(TestUtil.NewTempDir(), "sub", "settings.xml");
 			Assert.Equal("", Settings.Load(path).SearchUrl);

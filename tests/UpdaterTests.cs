@@ -17,7 +17,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void U1_ReplacesFilesStopsCallerAndLogs()
+		public void ReplacesFilesStopsCallerAndLogs()
 		{
 			string work = TestUtil.NewTempDir();
 			string temp = TestUtil.NewTempDir();
@@ -59,7 +59,7 @@ namespace PelleVik.PlagiatSearch.Tests
 		}
 
 		[Fact]
-		public void U2_BadInputLogsErrorAndCopiesNothing()
+		public void BadInputLogsErrorAndCopiesNothing()
 		{
 			string work = TestUtil.NewTempDir();
 			string temp = TestUtil.NewTempDir();
